@@ -8,15 +8,14 @@ public static class Json
     public static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
 }
 
-/// Настройки лаунчера из launcher.json рядом с программой;
-/// без файла — значения по умолчанию.
+/// Настройки из launcher.json рядом с программой.
 public sealed record LauncherConfig
 {
     public string ApiUrl { get; init; } = "http://localhost:5080";
     public string GameDir { get; init; } = "game";
     public string GameExe { get; init; } = "game.cmd";
 
-    /// Папка игры: переменные окружения раскрыты, путь абсолютный относительно папки программы.
+    /// Абсолютный путь папки игры.
     public string ResolvedGameDir =>
         Path.GetFullPath(Environment.ExpandEnvironmentVariables(GameDir), AppContext.BaseDirectory);
 

@@ -3,7 +3,6 @@ namespace BwLauncher;
 /// Журнал лаунчера: строки с отметкой времени, дописываемые в launcher.log.
 public static class Log
 {
-    // Handlers and progress callbacks may write from several threads at once.
     private static readonly Lock Gate = new();
 
     public static string FilePath { get; set; } = "launcher.log";

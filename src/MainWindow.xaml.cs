@@ -17,47 +17,30 @@ public partial class MainWindow : Window
     public MainWindow(LauncherConfig cfg)
     {
         InitializeComponent();
-        _cfg = cfg;
-        _api = new AuthApi(cfg.ApiUrl);
-        _tokenFile = Path.Combine(cfg.ResolvedGameDir, "token");
-        Loaded += async (_, _) => await LoadAsync();
+        (_cfg, _api, _tokenFile) = (cfg, new(cfg.ApiUrl), Path.Combine(cfg.ResolvedGameDir, "token"));
+        Loaded += async (_, _) =>
+        {
+            var s = await _api.StatusAsync();
+            StatusText.Text = s is null ? "Сервер недоступен." :
+                $"Сервер: {s.State}, онлайн {s.Online}/{s.Max}: {string.Join(", ", s.Players)}. " +
+                $"Аккаунтов: {s.Accounts}. {s.Maintenance}";
+            NewsList.ItemsSource = await _api.NewsAsync();
+            if (!File.Exists(_tokenFile)) return;
+            var token = File.ReadAllText(_tokenFile);
+            // Only a 401 drops the saved token; an unreachable server keeps it.
+            try { if (await _api.MeAsync(token) is { } name) SetUser(token, name); else File.Delete(_tokenFile); }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            { ErrorText.Text = "Сервер аккаунтов недоступен."; }
+        };
     }
 
-    private async Task LoadAsync()
+    private async void SignIn_Click(object sender, RoutedEventArgs e)
     {
-        var s = await _api.StatusAsync();
-        StatusText.Text = s is null
-            ? "Сервер недоступен."
-            : $"Сервер: {s.State}, онлайн {s.Online}/{s.Max}: {string.Join(", ", s.Players)}. " +
-              $"Аккаунтов: {s.Accounts}." + (s.Maintenance is null ? "" : $"\nТехработы: {s.Maintenance}");
-        NewsList.ItemsSource = await _api.NewsAsync();
-
-        if (!File.Exists(_tokenFile)) return;
-        var token = File.ReadAllText(_tokenFile);
-        try
-        {
-            // Only a 401 drops the saved token; an unreachable server keeps it for the next start.
-            if (await _api.MeAsync(token) is { } username) SetUser(token, username);
-            else File.Delete(_tokenFile);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            ErrorText.Text = "Не удалось проверить вход: сервер аккаунтов недоступен.";
-            Log.Write($"Проверка токена: {ex.Message}");
-        }
-    }
-
-    private async void Login_Click(object sender, RoutedEventArgs e) =>
-        await SignInAsync(await _api.LoginAsync(UserBox.Text, PasswordBox.Password));
-
-    private async void Register_Click(object sender, RoutedEventArgs e) =>
-        await SignInAsync(await _api.RegisterAsync(UserBox.Text, PasswordBox.Password));
-
-    private async Task SignInAsync(AuthResult result)
-    {
-        ErrorText.Text = result.Error ?? "";
+        var result = sender == RegisterButton ? await _api.RegisterAsync(UserBox.Text, PasswordBox.Password)
+                                              : await _api.LoginAsync(UserBox.Text, PasswordBox.Password);
+        ErrorText.Text = result.Error;
         if (!result.Ok) return;
-        await File.WriteAllTextAsync(_tokenFile, result.Token);
+        File.WriteAllText(_tokenFile, result.Token);
         SetUser(result.Token, result.Username);
     }
 
@@ -88,10 +71,10 @@ public partial class MainWindow : Window
         {
             var runner = new GameRunner(_cfg);
             await runner.PrepareAsync(new PlayerSettings { Nickname = _username! }, _token,
-                new Progress<string>(line => { PlayText.Text = line; Log.Write(line); }),
+                new Progress<string>(line => PlayText.Text = line),
                 new Progress<double>(value => PlayBar.Value = value));
-            PlayText.Text = "Игра запущена.";
             runner.Launch();
+            PlayText.Text = "Игра запущена.";
         }
         catch (Exception ex)
         {
