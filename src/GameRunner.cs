@@ -24,11 +24,12 @@ public sealed class GameRunner(LauncherConfig cfg)
         var files = (await new AuthApi(cfg.ApiUrl).GetJsonAsync("/api/files")
                      ?? throw new InvalidOperationException("Не удалось получить список файлов игры."))
                     .EnumerateArray().ToList();
+        var dir = cfg.ResolvedGameDir;
         var done = 0;
         foreach (var file in files)
         {
             var path = file.GetProperty("path").GetString()!;
-            var local = Path.Combine(cfg.ResolvedGameDir, path);
+            var local = Path.Combine(dir, path);
             if (!File.Exists(local) || Convert.ToHexStringLower(SHA1.HashData(File.ReadAllBytes(local))) !=
                 file.GetProperty("sha1").GetString())
             {
@@ -39,7 +40,7 @@ public sealed class GameRunner(LauncherConfig cfg)
             progress.Report(++done / (double)files.Count);
         }
         progress.Report(1);
-        await File.WriteAllTextAsync(Path.Combine(cfg.ResolvedGameDir, "player.json"),
+        await File.WriteAllTextAsync(Path.Combine(dir, "player.json"),
             JsonSerializer.Serialize(new { nickname = player.Nickname, token }));
     }
 
