@@ -36,9 +36,10 @@ public sealed class AuthApi
             using var content = new StringContent(
                 JsonSerializer.Serialize(new { username, password }), Encoding.UTF8, "application/json");
             using var response = await Http.PostAsync($"{_base}/api/{action}", content);
-            // The body is parsed as JSON before the status is checked; a non-JSON reply throws
-            // JsonException, which this method does not catch.
-            var body = await response.Content.ReadFromJsonAsync<JsonElement>();
+            // A non-JSON error reply falls back to the status below.
+            var body = JsonSerializer.SerializeToElement(new { });
+            try { body = await response.Content.ReadFromJsonAsync<JsonElement>(); }
+            catch (JsonException) when (!response.IsSuccessStatusCode) { }
             // A success status also requires both "token" and "username" properties, otherwise
             // GetProperty throws.
             if (response.IsSuccessStatusCode)

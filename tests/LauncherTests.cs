@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests;
 
-/// Through the stand-in account server, started in-process on a loopback port.
+/// Through the stand-in account server, started in-process.
 public sealed class LauncherTests : IAsyncLifetime
 {
     private readonly Microsoft.AspNetCore.Builder.WebApplication _server =
@@ -26,6 +26,7 @@ public sealed class LauncherTests : IAsyncLifetime
         Assert.Equal("Это имя уже занято.", (await api.RegisterAsync("anna", "x")).Error);
         Assert.False((await api.RegisterAsync("", "x")).Ok);
         Assert.Equal("Неверное имя или пароль.", (await api.LoginAsync("anna", "bad")).Error);
+        Assert.Equal("Ошибка 404", (await new AuthApi(Url + "/x").LoginAsync("a", "b")).Error);
         var token = (await api.LoginAsync("anna", "pw")).Token!;
         Assert.Equal("anna", await api.MeAsync(token));
         var status = await api.StatusAsync();
